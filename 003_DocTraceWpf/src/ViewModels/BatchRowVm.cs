@@ -1,0 +1,39 @@
+using System;
+using DocTrace.Application;
+using DocTrace.Domain;
+using DocTrace.Wpf.Services;
+
+namespace DocTrace.Wpf.ViewModels;
+
+public sealed record BatchRowVm(BatchSummary Data)
+{
+    public string Name => Data.Name;
+    public string Type => Data.Type.ToString().ToUpperInvariant();
+    public string Created => Ui.Local(Data.CreatedAtUtc);
+    /// <summary>
+    /// Ready over requested copies, e.g. 8 ready of 10 gives "8/10".
+    /// </summary>
+    public string Counts => $"{Data.Ready}/{Data.Requested}";
+    public string Assigned => Domain.Loc.F("{0} kiosztva", Data.Assigned);
+    public string StatusText => Data.Status switch
+    {
+        BatchStatus.Created => Domain.Loc.T("Kész"),
+        BatchStatus.PartiallyReady => Domain.Loc.T("Részben hibás"),
+        BatchStatus.Failed => Domain.Loc.T("Sikertelen"),
+        BatchStatus.Cancelled => Domain.Loc.T("Megszakítva"),
+        BatchStatus.Interrupted => Domain.Loc.T("Megszakadt"),
+        BatchStatus.InProgress => Domain.Loc.T("Generálás…"),
+        _ => Data.Status.ToString(),
+    };
+
+    /// <summary>
+    /// Colour key for the row. InProgress and unknown statuses fall back to "neutral".
+    /// </summary>
+    public string Kind => Data.Status switch
+    {
+        BatchStatus.Created => "ok",
+        BatchStatus.PartiallyReady or BatchStatus.Cancelled or BatchStatus.Interrupted => "warn",
+        BatchStatus.Failed => "bad",
+        _ => "neutral",
+    };
+}

@@ -1,0 +1,9 @@
+namespace DocTrace.Application;
+
+/// <summary>Live progress snapshot for the generation page (spec §23.2).</summary>
+public sealed record GenerationProgress(
+    int Done,
+    int Total,
+    int Verified,
+    int Failed,
+    string Current);
