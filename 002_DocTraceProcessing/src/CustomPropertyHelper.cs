@@ -70,7 +70,7 @@ public abstract class OpenXmlMetadataStrategy : IWatermarkStrategy
     public bool AffectsContent => false;
     public bool AffectsRendering => false;
     public int DefaultMaxUnits => 3;
-    public bool Supports(RepetitionScope scope) => scope == RepetitionScope.WholeDocument;
+    public bool Supports(RepetitionScope scope) => scope == RepetitionScope.Document;
     /// <summary>
     /// Fixed at 3, whatever the document contains.
     /// </summary>
@@ -133,7 +133,7 @@ public abstract class OpenXmlCustomXmlStrategy : IWatermarkStrategy
     public bool AffectsContent => false;
     public bool AffectsRendering => false;
     public int DefaultMaxUnits => 10;
-    public bool Supports(RepetitionScope scope) => scope == RepetitionScope.WholeDocument;
+    public bool Supports(RepetitionScope scope) => scope == RepetitionScope.Document;
     public int GetCapacity(IDocumentSession session) => 50;
 
     private static OpenXmlPartContainer Host(IDocumentSession s) => ((OpenXmlSession)s).CustomXmlHost;

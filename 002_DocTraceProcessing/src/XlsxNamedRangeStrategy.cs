@@ -10,7 +10,7 @@ public sealed class XlsxNamedRangeStrategy : IWatermarkStrategy
     public const string NamePrefix = "_DocTrace_";
     public string StrategyId => "Xlsx.NamedRange";
     public int Version => 1;
-    public DocumentType DocumentType => DocumentType.Xlsx;
+    public DocumentType DocumentType => DocumentType.Excel;
     public StrategyFamily Family => StrategyFamily.Containment;
     public string DisplayName => Loc.T("Rejtett elnevezett tartomány");
     public string Description => Loc.T("Rejtett, egyedi név szöveges konstanssal; cellákra és képletekre nem hivatkozik.");

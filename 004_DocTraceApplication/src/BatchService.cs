@@ -36,8 +36,8 @@ public sealed class BatchService
         // The assigned count includes copies with a recipient whatever their status.
         return query.OrderByDescending(b => b.CreatedAt).Select(b => new BatchSummary(
             b.Id, b.Name, b.OriginalFileName, b.DocumentType, b.CreatedAt, b.ProfileName, b.Status,
-            b.RequestedCopies, b.Copies.Count(c => c.Status == CopyStatus.Success),
-            b.Copies.Count(c => c.Status == CopyStatus.Error),
+            b.RequestedCopies, b.Copies.Count(c => c.Status == CopyStatus.Done),
+            b.Copies.Count(c => c.Status == CopyStatus.Failed),
             b.Copies.Count(c => c.RecipientId != null), b.OutputDirectory, b.KeyId)).ToList();
     }
 
@@ -84,7 +84,7 @@ public sealed class BatchService
         // Deliveries must be loaded so the loop below can revoke open ones. First throws on an
         // unknown id.
         var copy = db.DocumentCopies.Include(c => c.Deliveries).First(c => c.Id == copyId);
-        if (copy.Status != CopyStatus.Success) throw new InvalidOperationException(Loc.T("Csak sikeresen generált és ellenőrzött példány adható ki."));
+        if (copy.Status != CopyStatus.Done) throw new InvalidOperationException(Loc.T("Csak sikeresen generált és ellenőrzött példány adható ki."));
         var recipient = db.Recipients.FirstOrDefault(r => r.Name == recipientName);
         if (recipient is null)
         {
@@ -124,7 +124,7 @@ public sealed class BatchService
         using var db = _env.CreateDb();
         return new Stats(
             db.DocumentBatches.Count(),
-            db.DocumentCopies.Count(c => c.Status == CopyStatus.Success),
+            db.DocumentCopies.Count(c => c.Status == CopyStatus.Done),
             db.DocumentCopies.Count(c => c.RecipientId != null),
             _keys.ActiveKeyId);
     }

@@ -60,7 +60,7 @@ public sealed class DetectionService
         DocumentCopy? exact = d.DocumentCopies
             .Include(c => c.Batch).Include(c => c.Recipient).Include(c => c.Deliveries)
             .AsNoTracking()
-            .FirstOrDefault(c => c.OutputHash == hash && c.Status == CopyStatus.Valid);
+            .FirstOrDefault(c => c.OutputHash == hash && c.Status == CopyStatus.Done);
         AddLog(exact is null ? "warn" : "ok",
             exact is null ? Loc.T("Hash: nincs pontos egyezés kiadott példánnyal")
             : Loc.F("Hash: pontos egyezés – #{0:000}", exact.CopyNumber));
@@ -208,7 +208,7 @@ public sealed class DetectionService
         var candInfo = candidate is null ? null : ToInfo(candidate);
         var report = new DetectionReport(Guid.NewGuid(), path, hash, insp.Type, result, summary, candInfo,
             ExactFileMatch: exact is not null, ContentMatch: contentMatch,
-            Layers: layers, Evidence: evidence, Log: log, Conflict: conflict, DetectedAt: detectedAt);
+            Layers: layers, Evidence: evidence, Log: log, Contradictions: conflict, DetectedAtUtc: detectedAt);
 
         var entity = new DetectionLog
         {

@@ -16,7 +16,7 @@ public sealed class ProfileJson
     /// </summary>
     public int SchemaVersion { get; set; } = 1;
     public string Name { get; set; } = "";
-    public string DocumentType { get; set; } = "DOCX";
+    public string DocumentType { get; set; } = "WORD";
     public bool StrictContentValidation { get; set; } = true;
     public bool StrictVisualValidation { get; set; } = true;
     public bool VerifyAfterStamping { get; set; } = true;

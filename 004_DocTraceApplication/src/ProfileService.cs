@@ -36,13 +36,13 @@ public sealed class ProfileService(AppEnvironment env)
         foreach (var lv in levels)
         {
             // Word
-            yield return CreateFactoryProfile(DocumentType.Docx, lv.Name, lv.Ecc,
+            yield return CreateFactoryProfile(DocumentType.Word, lv.Name, lv.Ecc,
                 ("Docx.Metadata", lv.Meta, 10), ("Docx.CustomXml", lv.Struct, 20));
             // Excel
             int xml = (lv.Struct + 1) / 2, range = lv.Struct / 2;
             // Structured repetitions are split between custom XML and named ranges, with XML
             // taking the odd one: 5 gives 3 and 2, and 0 leaves both disabled.
-            yield return CreateFactoryProfile(DocumentType.Xlsx, lv.Name, lv.Ecc,
+            yield return CreateFactoryProfile(DocumentType.Excel, lv.Name, lv.Ecc,
                 ("Xlsx.Metadata", lv.Meta, 10), ("Xlsx.CustomXml", xml, 20),
                 ("Xlsx.NamedRange", range, 30));
             // PDF

@@ -4,52 +4,6 @@ namespace DocTrace.Watermark;
 
 public sealed record ExtractedStamp(string StrategyId, string? Locator, string Code);
 
-public interface IWatermarkStrategy
-{
-    string StrategyId { get; }
-    string DisplayName { get; }
-    DocumentType DocumentType { get; }
-    StrategyFamily Family { get; }
-    int Robustness { get; }
-    bool AffectsContent { get; }
-    string Behaviour { get; }
-
-    IDocumentSession Open(string path, IKeyProvider keys, bool forceStrict = false);
-    Task<string> ExportForensicAsync(IDocumentSession session, string batchId, string strategyId, string docHash, string copyId,
-        int copyNumber, string keyId, CancellationToken ct);
-    Task<string> ExportMinimalAsync(IDocumentSession session, string batchId, string strategyId, byte[] hashPrefix, string copyId,
-        int copyNumber, string keyId, CancellationToken ct);
-    Task<IReadOnlyList<string>> ExtractRawAsync(string path, CancellationToken ct);
-
-    Task<ExtractedStamp?> ExtractSilentAsync(string path, CancellationToken ct);
-
-    Task<IReadOnlyList<ExtractedStamp>> ExtractValidSilentTokensAsync(string path, CancellationToken ct);
-    /// <summary>
-    /// The default returns no key ids, so only strategies that can read them need to override it.
-    /// </summary>
-    Task<IReadOnlyCollection<string>> ExtractCodeKeyIdsAsync(string path, CancellationToken ct)
-        => Task.FromResult<IReadOnlyCollection<string>>(Array.Empty<string>());
-    Task SetProminentWatermarkAsync(string path, string? markdown, CancellationToken ct);
-
-    /// <summary>
-    /// The default ignores wmIds and sets the watermark as it would for every author.
-    /// </summary>
-    Task SetProminentWatermarkForAuthorsAsync(string path, string? markdown, IReadOnlySet<string> wmIds, CancellationToken ct)
-        => SetProminentWatermarkAsync(path, markdown, ct);
-    Task ReplaceMarkdownInDocxAsync(string path, string markdown, CancellationToken ct);
-
-    WatermarkVisualCapability Visual { get; }
-    Task<WatermarkVisualState> GetVisualStateAsync(string path, CancellationToken ct);
-    /// <summary>
-    /// The default does nothing, for strategies with no visual watermark to write.
-    /// </summary>
-    Task WriteVisualAsync(string path, WatermarkVisualSettings settings, CancellationToken ct) => Task.CompletedTask;
-    /// <summary>
-    /// The default reports false, meaning nothing was removed.
-    /// </summary>
-    Task<bool> RemoveVisualByKeyIdAsync(string path, string keyId, CancellationToken ct) => Task.FromResult(false);
-}
-
 public sealed class StrategyRegistry
 {
     private readonly Dictionary<string, IWatermarkStrategy> _map;

@@ -17,22 +17,22 @@ public sealed record BatchRowVm(BatchSummary Data)
     public string Assigned => Domain.Loc.F("{0} kiosztva", Data.Assigned);
     public string StatusText => Data.Status switch
     {
-        BatchStatus.Created => Domain.Loc.T("Kész"),
-        BatchStatus.PartiallyReady => Domain.Loc.T("Részben hibás"),
+        BatchStatus.Done => Domain.Loc.T("Kész"),
+        BatchStatus.Partial => Domain.Loc.T("Részben hibás"),
         BatchStatus.Failed => Domain.Loc.T("Sikertelen"),
         BatchStatus.Cancelled => Domain.Loc.T("Megszakítva"),
         BatchStatus.Interrupted => Domain.Loc.T("Megszakadt"),
-        BatchStatus.InProgress => Domain.Loc.T("Generálás…"),
+        BatchStatus.Running => Domain.Loc.T("Generálás…"),
         _ => Data.Status.ToString(),
     };
 
     /// <summary>
-    /// Colour key for the row. InProgress and unknown statuses fall back to "neutral".
+    /// Colour key for the row. Running and unknown statuses fall back to "neutral".
     /// </summary>
     public string Kind => Data.Status switch
     {
-        BatchStatus.Created => "ok",
-        BatchStatus.PartiallyReady or BatchStatus.Cancelled or BatchStatus.Interrupted => "warn",
+        BatchStatus.Done => "ok",
+        BatchStatus.Partial or BatchStatus.Cancelled or BatchStatus.Interrupted => "warn",
         BatchStatus.Failed => "bad",
         _ => "neutral",
     };

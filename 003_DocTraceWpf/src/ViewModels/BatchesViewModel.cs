@@ -78,7 +78,7 @@ public sealed partial class BatchesViewModel(DocTraceServices svc) : ObservableO
             // Copies and the index and row objects stop matching. Consecutive handovers then move
             // down the list; with none left, the selection stays on the copy just assigned.
             var next = Copies.Skip(index + 1)
-                .FirstOrDefault(c => c.Data.Status == CopyStatus.Free && c.Data.Recipient is null);
+                .FirstOrDefault(c => c.Data.Status == CopyStatus.Done && c.Data.Recipient is null);
             Refresh();
             LoadCopies(next?.Data.Id ?? done);
             DataChanged?.Invoke();

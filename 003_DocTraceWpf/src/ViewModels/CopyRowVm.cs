@@ -15,12 +15,12 @@ public sealed record CopyRowVm(CopyRow Data)
     public string Delivered => Ui.Local(Data.DeliveredAtUtc);
 
     /// <summary>
-    /// A Ready copy counts as handed over once it has a recipient. Without one it can still be
+    /// A Done copy counts as handed over once it has a recipient. Without one it can still be
     /// issued.
     /// </summary>
     public string StatusText => Data.Status switch
     {
-        CopyStatus.Ready =>
+        CopyStatus.Done =>
             Data.Recipient is null ? Domain.Loc.T("Kiadható") : Domain.Loc.T("Átadva"),
         CopyStatus.Failed => Domain.Loc.T("Hibás – nem adható ki"),
         CopyStatus.Pending => Domain.Loc.T("Folyamatban"),
@@ -29,7 +29,7 @@ public sealed record CopyRowVm(CopyRow Data)
 
     public string Kind => Data.Status switch
     {
-        CopyStatus.Ready => Data.Recipient is null ? "ok" : "accent",
+        CopyStatus.Done => Data.Recipient is null ? "ok" : "accent",
         CopyStatus.Failed => "bad",
         _ => "neutral",
     };

@@ -93,12 +93,12 @@ public sealed partial class DetectionViewModel : ObservableObject
         FileInfo = Loc.F("{0} · SHA-256 {1}", Services.Ui.FormatSize(new FileInfo(r.FilePath).Length), Hashing.Short(r.FileHash));
 
         ResultTitle = DetectionService.ResultText(r.Result)
-            + (r.Copy is not null && r.Result != DetectionResult.Unknown ? $" · #{r.Copy.CopyNumber:000}" : "");
+            + (r.Copy is not null && r.Result != DetectionResult.ConflictOrInvalid ? $" · #{r.Copy.CopyNumber:000}" : "");
         ResultKind = r.Result switch
         {
-            DetectionResult.Authorized or DetectionResult.LeakedCopy or DetectionResult.PartialTrace => "ok",
-            DetectionResult.TraceOnly => "warn",
-            DetectionResult.Unknown => "bad",
+            DetectionResult.ExactFileMatch or DetectionResult.AuthenticatedIdentity or DetectionResult.MultiLayerMatch => "ok",
+            DetectionResult.PartialOrUnverified => "warn",
+            DetectionResult.ConflictOrInvalid => "bad",
             _ => "neutral"
         };
         Explanation = r.Explanation;

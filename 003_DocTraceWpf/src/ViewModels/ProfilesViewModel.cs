@@ -41,7 +41,7 @@ public sealed partial class ProfilesViewModel : ObservableObject
 
     public static Option[] CapacityActions { get; } = new[]
     {
-        new Option(InsufficientCapacityAction.Cancel, "Megszakítás"),
+        new Option(InsufficientCapacityAction.Abort, "Megszakítás"),
         new Option(InsufficientCapacityAction.ReduceToMinimum, "Csökkentés (minimumig)"),
         new Option(InsufficientCapacityAction.Substitute, "Helyettesítő módszer"),
     };
