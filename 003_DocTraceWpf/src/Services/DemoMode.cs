@@ -168,7 +168,7 @@ public static class DemoMode
             if (helpRect is { } hr)
             {   // A panel saját kerete a fényképen.
                 dc.DrawRectangle(System.Windows.Media.Brushes.White, new System.Windows.Media.Pen(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(200, 205, 212)), 1), hr);
-                dc.DrawRectangle(new System.Windows.Media.VisualBrush(help), null, hr);
+                dc.DrawRectangle(new System.Windows.Media.VisualBrush((System.Windows.Media.Visual)((MainWindow)w).Help!.Content), null, hr);
             }
             // This Pop pairs with the PushTransform above.
             dc.Pop();
