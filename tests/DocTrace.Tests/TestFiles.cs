@@ -3,6 +3,9 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using Syncfusion.Pdf;
 using Syncfusion.Pdf.Graphics;
 
+// Loc holds the UI language for the whole process, so tests that switch it must not run beside others.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DocTrace.Tests;
 
 /// <summary>Small source documents made the way users' files look: text in Word, the demo offer in Excel, a text PDF.</summary>
@@ -27,7 +30,7 @@ public static class TestFiles
     public static string Pdf(string path, string text = "Szerződéstervezet – első oldal.")
     {
         using var doc = new PdfDocument();
-        doc.Pages.Add().Graphics.DrawString(text, new PdfStandardFont(PdfFontFamily.Helvetica, 12), PdfBrushes.Black, 0, 0);
+        doc.Pages.Add().Graphics.DrawString(text, new PdfStandardFont(PdfFontFamily.Helvetica, 12, PdfFontStyle.Regular), PdfBrushes.Black, 0, 0);
         using var fs = File.Create(path);
         doc.Save(fs);
         return path;
