@@ -207,7 +207,7 @@ public sealed class DetectionService
 
         var candInfo = candidate is null ? null : ToInfo(candidate);
         var report = new DetectionReport(Guid.NewGuid(), path, hash, insp.Type, result, summary, candInfo,
-            ExactFileMatch: exact is not null, ContentMatch: contentMatch,
+            ExactHashMatch: exact is not null, ContentMatch: contentMatch,
             Layers: layers, Evidence: evidence, Log: log, Contradictions: conflict, DetectedAtUtc: detectedAt);
 
         var entity = new DetectionLog
