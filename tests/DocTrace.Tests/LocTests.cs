@@ -41,7 +41,8 @@ public class LocTests
         var rows = reader.ReadToEnd().Split('\n').Skip(1).Select(l => l.Split('\t'))
             .Where(c => c.Length == Loc.Languages.Count && c.All(t => t.Length > 0))
             .ToDictionary(c => c[0].Replace("\\n", "\n").Replace("\\t", "\t"));
-        Assert.Empty(UsedKeys().Distinct().Where(k => !rows.ContainsKey(k) && k.Any(char.IsLetter) && k != "OK"));
+        var missing = UsedKeys().Distinct().Where(k => !rows.ContainsKey(k) && k.Any(char.IsLetter) && k != "OK").ToList();
+        Assert.Empty(missing);
     }
 
     [Fact]
