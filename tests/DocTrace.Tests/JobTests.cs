@@ -73,6 +73,46 @@ public class JobTests
         Assert.Single(_svc.Batches.GetBatches());
     }
 
+    [Fact]
+    public void Analyze_RefusesInvalidSignedEncryptedAndMacroFiles_WithTheirReason()
+    {
+        string Reason(string name, Action<string> make)
+        {
+            var path = Path.Combine(_dir, name);
+            make(path);
+            var a = _svc.Stamping.Analyze(path);
+            Assert.False(a.CanStamp);
+            return a.Error!;
+        }
+        void WithEntry(string path, string entry)
+        {
+            TestFiles.Docx(path);
+            using var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Update);
+            zip.CreateEntry(entry);
+        }
+        Assert.Contains("nem PDF", Reason("ures.pdf", p => File.WriteAllText(p, "nem pdf")));
+        Assert.Contains("titkosított", Reason("titkos.docx", p => File.WriteAllBytes(p, [0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1])));
+        Assert.Contains("aláírt", Reason("alairt.docx", p => WithEntry(p, "_xmlsignatures/sig1.xml")));
+        Assert.Contains("Makrót", Reason("makro.docx", p => WithEntry(p, "word/vbaProject.bin")));
+    }
+
+    [Fact]
+    public void Stamping_ADeviationFromTheProfileNeedsApprovalBeforeStart()
+    {
+        var src = Source(DocumentType.Word);
+        var own = _svc.Profiles.Duplicate(Standard(DocumentType.Word), "Csökkenthető");
+        own.CapacityAction = InsufficientCapacityAction.ReduceToMinimum;
+        own.Strategies.Single(s => s.StrategyId == "Docx.Metadata").RepetitionCount = 5;
+        _svc.Profiles.Save(own);
+        var req = Request(src, 1) with { ProfileId = own.Id };
+
+        var plan = _svc.Stamping.Preflight(_svc.Stamping.Analyze(src), req, _svc.Profiles.Get(own.Id)!).Plan!;
+        Assert.True(plan.RequiresApproval);
+        Assert.Equal(3, plan.Lines.Single(l => l.StrategyId == "Docx.Metadata").Planned);
+        Assert.Throws<InvalidOperationException>(() => Generate(req));
+        Assert.Equal(1, Generate(req with { DeviationsApproved = true }).Succeeded);
+    }
+
     private sealed class CancelAfterFirst(CancellationTokenSource cts) : IProgress<GenerationProgress>
     {
         public void Report(GenerationProgress p) { if (p.Done == 1) cts.Cancel(); }
