@@ -50,8 +50,14 @@ public class JobTests
         var copies = _svc.Batches.GetCopies(result.BatchId);
         Assert.All(copies, c => Assert.Equal((CopyStatus.Done, ValidationStatus.Passed), (c.Status, c.Validation)));
         Assert.Equal(BatchStatus.Done, _svc.Batches.GetBatches().Single().Status);
-        using var db = _svc.Environment.CreateDb();
-        Assert.NotEmpty(db.StampCapacityResults.Where(r => r.BatchId == result.BatchId));
+        using (var db = _svc.Environment.CreateDb())
+            Assert.NotEmpty(db.StampCapacityResults.Where(r => r.BatchId == result.BatchId));
+
+        // Each type's copy is found again: by hash, by every stamp it carries, and by its content.
+        var report = _svc.Detection.Examine(Path.Combine(result.OutputDirectory, pre.FileNames[1]));
+        Assert.Equal((DetectionResult.ExactFileMatch, 2, true), (report.Result, report.Copy.CopyNumber, report.ContentMatch));
+        Assert.All(report.Evidence, e => Assert.Equal((AuthStatus.ValidAuthentic, (int?)2), (e.Auth, e.CopyNumber)));
+        Assert.NotEmpty(report.Evidence);
     }
 
     [Fact]
