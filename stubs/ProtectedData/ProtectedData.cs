@@ -3,7 +3,7 @@
 // entropy is bound in as associated data, so it must match on Unprotect, as with DPAPI.
 namespace System.Security.Cryptography;
 
-public enum DataProtectionScope { CurrentUser, LocalMachine }
+public enum DataProtectionScope { CurrentUser }
 
 public static class ProtectedData
 {
@@ -18,7 +18,7 @@ public static class ProtectedData
         output[0] = Format;
         var nonce = output.AsSpan(1, NonceSize);
         RandomNumberGenerator.Fill(nonce);
-        using var aes = new AesGcm(Secret(scope), TagSize);
+        using var aes = new AesGcm(Secret(), TagSize);
         aes.Encrypt(nonce, userData, output.AsSpan(HeaderSize), output.AsSpan(1 + NonceSize, TagSize), optionalEntropy);
         return output;
     }
@@ -30,21 +30,20 @@ public static class ProtectedData
         if (encryptedData.Length < HeaderSize || encryptedData[0] != Format)
             throw new CryptographicException("The data is not protected data.");
         var output = new byte[encryptedData.Length - HeaderSize];
-        using var aes = new AesGcm(Secret(scope), TagSize);
+        using var aes = new AesGcm(Secret(), TagSize);
         aes.Decrypt(encryptedData.AsSpan(1, NonceSize), encryptedData.AsSpan(HeaderSize),
             encryptedData.AsSpan(1 + NonceSize, TagSize), output, optionalEntropy);
         return output;
     }
 
     /// <summary>
-    /// CurrentUser keeps the secret in the user's application data, LocalMachine in the machine-wide one.
-    /// A new secret is written to a temporary file and moved into place without overwriting, so two
-    /// processes starting at once end up sharing whichever secret landed first.
+    /// The secret lives in the user's application data. A new one is written to a temporary file and
+    /// moved into place without overwriting, so two processes starting at once end up sharing
+    /// whichever secret landed first.
     /// </summary>
-    private static byte[] Secret(DataProtectionScope scope)
+    private static byte[] Secret()
     {
-        var dir = Path.Combine(Environment.GetFolderPath(scope == DataProtectionScope.CurrentUser
-            ? Environment.SpecialFolder.ApplicationData : Environment.SpecialFolder.CommonApplicationData,
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
             Environment.SpecialFolderOption.Create), "doctrace-dpapi");
         var file = Path.Combine(dir, "secret.key");
         lock (Gate)
@@ -54,10 +53,9 @@ public static class ProtectedData
                 Directory.CreateDirectory(dir);
                 var tmp = Path.Combine(dir, Path.GetRandomFileName());
                 File.WriteAllBytes(tmp, RandomNumberGenerator.GetBytes(32));
-                // A user's secret is theirs alone; the machine's is readable by every local user, as DPAPI's is.
+                // The secret is the user's alone, as DPAPI's user key is.
                 if (!OperatingSystem.IsWindows())
-                    File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite | (scope == DataProtectionScope.LocalMachine
-                        ? UnixFileMode.GroupRead | UnixFileMode.OtherRead : UnixFileMode.None));
+                    File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 try { File.Move(tmp, file); }
                 catch (IOException) when (File.Exists(file)) { File.Delete(tmp); }
             }
