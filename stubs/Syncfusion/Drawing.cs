@@ -8,11 +8,10 @@ public readonly record struct SizeF(float Width, float Height);
 
 public readonly record struct RectangleF(float X, float Y, float Width, float Height)
 {
-    public float Right => X + Width;
     public float Bottom => Y + Height;
 }
 
-public readonly record struct Color(byte A, byte R, byte G, byte B)
+public readonly record struct Color(byte R, byte G, byte B)
 {
-    public static Color FromArgb(int red, int green, int blue) => new(255, (byte)red, (byte)green, (byte)blue);
+    public static Color FromArgb(int red, int green, int blue) => new((byte)red, (byte)green, (byte)blue);
 }

@@ -1,6 +1,6 @@
 // Stand-in for Syncfusion.XlsIO: engine, workbook, worksheets and ranges, handing on to ClosedXML, which
 // writes a normal XLSX and evaluates formulas itself. Only what DocTrace calls: values are written, and
-// read back only as CalculatedValue.
+// read back only as CalculatedValue; formula cells are saved with their evaluated values.
 using ClosedXML.Excel;
 using Syncfusion.Drawing;
 
@@ -45,7 +45,8 @@ public sealed class Workbook
 
     public IReadOnlyList<Worksheet> Worksheets => Book.Worksheets.Select(ws => new Worksheet(ws)).ToList();
 
-    public void SaveAs(Stream stream) => Book.SaveAs(stream);
+    // Evaluated before saving, so the file holds each formula's cached value as a spreadsheet program writes it.
+    public void SaveAs(Stream stream) => Book.SaveAs(stream, new SaveOptions { EvaluateFormulasBeforeSaving = true });
 }
 
 public sealed class Worksheet
@@ -60,7 +61,7 @@ public sealed class Worksheet
     public Range Range => new(_ws.AsRange());
     public Range UsedRange => new(_ws.RangeUsed() ?? _ws.Cell(1, 1).AsRange());
 
-    /// <summary>Nothing to switch on: ClosedXML evaluates formulas whenever a value is read.</summary>
+    /// <summary>Nothing to switch on: ClosedXML evaluates formulas when a value is read, and SaveAs saves their values.</summary>
     public void EnableSheetCalculations() { }
 }
 

@@ -61,6 +61,15 @@ public class JobTests
     }
 
     [Fact]
+    public void DemoWorkbook_HoldsItsFormulaValues()
+    {
+        // The demo workbook's totals must show in a reader that does not calculate, so the file caches them.
+        using var wb = new ClosedXML.Excel.XLWorkbook(Source(DocumentType.Excel));
+        var ws = wb.Worksheet(1);
+        Assert.Equal((1_200_000d, 3_690_000d), (ws.Cell("D2").CachedValue.GetNumber(), ws.Cell("D8").CachedValue.GetNumber()));
+    }
+
+    [Fact]
     public void Stamping_RefusesWhatCannotBeIssued()
     {
         var src = Source(DocumentType.Word);
