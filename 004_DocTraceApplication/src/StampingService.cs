@@ -93,7 +93,8 @@ public sealed class StampingService
             int width = m.Groups[2].Success ? m.Groups[2].Value.Length : totalDigits;
             return number.ToString(new string('0', Math.Max(1, width)));
         }, RegexOptions.IgnoreCase);
-        result = Regex.Replace(result, @"\{(név|nev|name)\}", baseName, RegexOptions.IgnoreCase);
+        // The name goes in through an evaluator, so a "$1" or "$$" in it stays as written.
+        result = Regex.Replace(result, @"\{(név|nev|name)\}", _ => baseName, RegexOptions.IgnoreCase);
         result = Regex.Replace(result, @"\{(dátum|datum|date)\}", DateTime.Now.ToString("yyyyMMdd"), RegexOptions.IgnoreCase);
         // If the source has no extension, EndsWith("") is true and nothing is appended.
         if (!result.EndsWith(ext, StringComparison.OrdinalIgnoreCase))

@@ -15,6 +15,7 @@ public sealed partial class DetectionViewModel : ObservableObject
 {
     private readonly DocTraceServices _services;
     private DetectionReport? _report;
+    private long _fileSize;
 
     public DetectionViewModel(DocTraceServices svc)
     {
@@ -62,6 +63,7 @@ public sealed partial class DetectionViewModel : ObservableObject
             var report = await _services.Detection.ExamineAsync(path);
             // The last report is kept so a language change can re-render it and export can use it.
             _report = report;
+            _fileSize = new FileInfo(path).Length;
             Show(report);
             // Preview is offered only when the report identified a document type.
             PreviewPath = report.Type is not null ? path : null;
@@ -89,8 +91,9 @@ public sealed partial class DetectionViewModel : ObservableObject
     private void Show(DetectionReport r)
     {
         HasResult = true;
-        // The size is read from disk again on every render, including language changes.
-        FileInfo = Loc.F("{0} · SHA-256 {1}", Services.Ui.FormatSize(new FileInfo(r.FilePath).Length), Hashing.Short(r.FileHash));
+        // The size is read once per examination, so a re-render after a language change still
+        // works when the file has since been moved or deleted.
+        FileInfo = Loc.F("{0} · SHA-256 {1}", Services.Ui.FormatSize(_fileSize), Hashing.Short(r.FileHash));
 
         ResultTitle = DetectionService.ResultText(r.Result)
             + (r.Copy is not null && r.Result != DetectionResult.ConflictOrInvalid ? $" · #{r.Copy.CopyNumber:000}" : "");

@@ -215,7 +215,8 @@ public sealed partial class ProfilesViewModel : ObservableObject
         // are replaced. The exported content, however, reflects the unsaved editor state.
         var path = Ui.SaveFile(Loc.T("Profil JSON (*.json)|*.json"), $"{Selected.DocumentType}_{Selected.Name}.json".Replace(' ', '_'));
         if (path is null) return;
-        File.WriteAllText(path, ProfileService.ToJson(BuildFromEditor(Selected)));
+        try { File.WriteAllText(path, ProfileService.ToJson(BuildFromEditor(Selected))); }
+        catch (Exception ex) { Ui.Error(ex.Message); }
     }
 
     [RelayCommand]

@@ -155,6 +155,9 @@ public sealed partial class StampViewModel : ObservableObject
         CapacityLines.Clear();
         Messages.Clear();
         CanStart = false;
+        // Cleared with CanStart, so approving deviations cannot enable Start on a result from an
+        // earlier preflight when this one fails or has nothing to check.
+        _lastPreflightOk = false;
         RequiresApproval = false;
         PlanSummary = "";
 
