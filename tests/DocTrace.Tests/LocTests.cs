@@ -19,7 +19,7 @@ public class LocTests
             @"new PlannedMethod\(DocumentType\.\w+,\s*" + Lit, @"StrategyFamily\.\w+,\s*""[^""]*"",\s*" + Lit,
             @"\(""\w+"",\s*" + Lit + @",\s*""\\u",
         ];
-        var files = Directory.GetDirectories(root, "0*").SelectMany(d => Directory.GetFiles(d, "*.*", SearchOption.AllDirectories))
+        var files = Directory.GetFiles(Path.Combine(root, "src"), "*.*", SearchOption.AllDirectories)
             .Where(f => !f.Contains("/obj/") && !f.Contains("/bin/")).ToList();
         foreach (var file in files.Where(f => f.EndsWith(".cs")))
         {
