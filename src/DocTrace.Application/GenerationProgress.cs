@@ -1,6 +1,6 @@
 namespace DocTrace.Application;
 
-/// <summary>Live progress snapshot for the generation page (spec §23.2).</summary>
+/// <summary>Live progress snapshot for the generation page.</summary>
 public sealed record GenerationProgress(
     int Done,
     int Total,

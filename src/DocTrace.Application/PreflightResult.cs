@@ -3,7 +3,7 @@ using DocTrace.Watermark;
 namespace DocTrace.Application;
 
 /// <summary>
-/// Pre-Start validation (spec pre-flight). <see cref="Errors"/> are blocking:
+/// Pre-Start validation. <see cref="Errors"/> are blocking:
 /// Start is disabled until none remain. <see cref="Warnings"/> are informational
 /// and do not block Start.
 /// </summary>

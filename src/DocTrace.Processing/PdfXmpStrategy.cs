@@ -50,7 +50,7 @@ public sealed class PdfXmpStrategy : IWatermarkStrategy
         if (doc?.Root is null) return found;
         // The whole tree is scanned because a property in the namespace may appear as an element
         // or as an attribute.
-        foreach (var el in doc.Root.DescendantsAndSelf()) // B3-4 saját markerek — stamp-formátumúra szűrve
+        foreach (var el in doc.Root.DescendantsAndSelf()) // saját markerek — stamp-formátumúra szűrve
         {
             if (el.Name.NamespaceName == Ns && el.Name.LocalName.StartsWith("Stamp", StringComparison.Ordinal)
                 && PayloadCodec.LooksLikeStamp(el.Value.Trim()))

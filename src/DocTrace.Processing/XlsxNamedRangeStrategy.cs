@@ -49,7 +49,7 @@ public sealed class XlsxNamedRangeStrategy : IWatermarkStrategy
             do { name = $"{NamePrefix}{n++}"; } while (used.Contains(name));
             // Added to the set so later iterations in this call never reuse the same name.
             used.Add(name);
-            // B2-2: szöveges konstans — más cellára/képletre nem hivatkozik
+            // szöveges konstans — más cellára/képletre nem hivatkozik
             wb.DefinedNames.AppendChild(new DefinedName($"\"{code}\"")
             { Name = name, Hidden = true });
             refs.Add($"xl/workbook.xml#{name}");

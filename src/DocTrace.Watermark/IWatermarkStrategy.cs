@@ -4,7 +4,7 @@ using DocTrace.Domain;
 namespace DocTrace.Watermark;
 
 /// <summary>The strategy contract. Every concrete technique implements exactly this surface,
-/// and the Marking Engine and Attribution Engine program against it alone (spec 6.3).</summary>
+/// and the stamping and detection services program against it alone.</summary>
 public interface IWatermarkStrategy
 {
     string StrategyId { get; }
@@ -14,7 +14,7 @@ public interface IWatermarkStrategy
     string DisplayName { get; }
     string Description { get; }
 
-    /// <summary>False means document bytes are untouched; the 18.5 integrity path applies.</summary>
+    /// <summary>False means document bytes are untouched; the integrity path applies.</summary>
     bool AffectsContent { get; }
 
     /// <summary>False means nothing is perceptible; the rendering privacy warning applies.</summary>
@@ -33,7 +33,7 @@ public interface IWatermarkStrategy
     bool Supports(RepetitionScope scope);
 
     /// <summary>Upper bound on distinct codes this strategy can mark with, given the session's
-    /// organization decision and the document's own structure. Inputs to 12.2.</summary>
+    /// organization decision and the document's own structure.</summary>
     int GetCapacity(IDocumentSession session);
 
     /// <summary>Embeds exactly <paramref name="count"/> stamps, assigning codes and locations. The
@@ -41,7 +41,7 @@ public interface IWatermarkStrategy
     IReadOnlyList<string> Embed(IDocumentSession session, string code, int count);
 
     /// <summary>Recovers stamp candidates from a document. Returns nothing for a document bearing
-    /// none. Multiple results signal duplicated or shuffled content, which the Attribution Engine
-    /// resolves (18.4) rather than guesses at.</summary>
+    /// none. Multiple results signal duplicated or shuffled content, which detection resolves
+    /// rather than guesses at.</summary>
     IReadOnlyList<ExtractedStamp> Extract(IDocumentSession session);
 }
