@@ -84,14 +84,14 @@ public static class ReportService
         table.Style.Font = font;
         // The grid can break across pages, so the result gives both the page it ended on and its
         // bottom edge.
-        var res2 = table.Draw(page, new PointF(0, y));
-        y = res2.Bounds.Bottom + 16;
+        var tableResult = table.Draw(page, new PointF(0, y));
+        y = tableResult.Bounds.Bottom + 16;
 
         new PdfTextElement(
             Loc.T("Korlát: az eredmény a kiosztott példányra utal, nem a továbbító személy cselekményének bizonyítása. ") +
             Loc.T("Tudatos metaadat-tisztítás, újrarenderelés és pecsétátmásolás ellen nincs általános garancia. ") +
             Loc.T("A megmaradási arány nem azonos az azonosítás bizonyosságával."),
-            LoadFont(9f), PdfBrushes.DimGray).Draw(res2.Page, new RectangleF(0, y, width, 80));
+            LoadFont(9f), PdfBrushes.DimGray).Draw(tableResult.Page, new RectangleF(0, y, width, 80));
 
         // The file is created only after all drawing succeeds; an existing file at the path is
         // overwritten.

@@ -308,12 +308,12 @@ public sealed class StampingService
                 //    5) atomikus publikálás – végleges név csak sikeres ellenőrzés után.
                 File.Copy(source.Path, tempPath, overwrite: true);
                 var instances = new List<CopyStampInstance>();
-                using (var out_ = processor.Open(tempPath, true))
+                using (var output = processor.Open(tempPath, true))
                 {
                     foreach (var line in plan.Executable)
                     {
                         var strategy = _strategies.Find(line.StrategyId)!;
-                        IReadOnlyList<string> locators = strategy.Embed(out_, payload, line.Planned);
+                        IReadOnlyList<string> locators = strategy.Embed(output, payload, line.Planned);
                         // UnitIndex is the position of the locator in the list the strategy
                         // returned.
                         for (int u = 0; u < locators.Count; u++)
@@ -329,7 +329,7 @@ public sealed class StampingService
                                 Status = StampInstanceStatus.Embedded
                             });
                     }
-                    out_.Save();
+                    output.Save();
                 }
 
                 // The saved temp file is reopened read-only, so verification checks what actually
@@ -473,10 +473,10 @@ public sealed class StampingService
         Span<byte> b = stackalloc byte[12];
         RandomNumberGenerator.Fill(b);
         const string chars = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
-        var chars6 = new char[12];
+        var token = new char[12];
         for (int i = 0; i < 12; i++)
-            chars6[i] = chars[b[i] % chars.Length];
-        return new string(chars6);
+            token[i] = chars[b[i] % chars.Length];
+        return new string(token);
     }
 }
 

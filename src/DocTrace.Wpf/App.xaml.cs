@@ -45,10 +45,10 @@ public partial class App : System.Windows.Application
 
             // Returns how many half-done items were closed; it runs before the window can show
             // them.
-            var icsSzam = Services.Stamping.Reconcile();
-            if (icsSzam > 0)
+            var closedCount = Services.Stamping.Reconcile();
+            if (closedCount > 0)
             {
-                Log.Warning("Újraindításkori egyeztetés: {Count} félbemaradt elem lezárva", icsSzam);
+                Log.Warning("Újraindításkori egyeztetés: {Count} félbemaradt elem lezárva", closedCount);
             }
         }
         catch (Exception ex)

@@ -13,9 +13,9 @@ namespace DocTrace.Wpf.ViewModels;
 /// <summary>A programról súgó nézet: a fejlesztő elérhetőségei, verzió és jogviszonyok.</summary>
 public sealed partial class AboutViewModel : ObservableObject
 {
-    private readonly DocTraceServices ap;
+    private readonly DocTraceServices _svc;
 
-    public AboutViewModel(DocTraceServices svc) => ap = svc;
+    public AboutViewModel(DocTraceServices svc) => _svc = svc;
 
     public const string Phone = "06 30 555 0100";
     public const string PhoneUri = "tel:+36305550100";
@@ -51,7 +51,7 @@ public sealed partial class AboutViewModel : ObservableObject
         : Domain.Loc.T("Syncfusion licenckulcs nem található – az appsettings.json hiányzik");
 
     /// <summary>Az adatbázis elérési útja.</summary>
-    public string DatabasePath => ap.Environment.DatabasePath;
+    public string DatabasePath => _svc.Environment.DatabasePath;
 
     /// <summary>
     /// Hungarian shows the domestic format; other languages get the international form of the same

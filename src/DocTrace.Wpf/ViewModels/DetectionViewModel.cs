@@ -147,9 +147,9 @@ public sealed partial class DetectionViewModel : ObservableObject
     private void ExportReport()
     {
         if (_report is null) return;
-        var out_ = Services.Ui.SaveFile("PDF (*.pdf)|*.pdf", $"DocTrace_{Loc.T("jegyzokonyv")}_{DateTime.Now:yyyyMMdd_HHmm}.pdf");
-        if (out_ is null) return;
-        try { ReportService.ExportDetectionPdf(_report, out_); Services.Ui.RevealFile(out_); }
+        var file = Services.Ui.SaveFile("PDF (*.pdf)|*.pdf", $"DocTrace_{Loc.T("jegyzokonyv")}_{DateTime.Now:yyyyMMdd_HHmm}.pdf");
+        if (file is null) return;
+        try { ReportService.ExportDetectionPdf(_report, file); Services.Ui.RevealFile(file); }
         catch (Exception ex) { Services.Ui.Error(Loc.T("A jegyzőkönyv nem menthető: ") + ex.Message); }
     }
 }
