@@ -17,7 +17,7 @@ public static class ReportService
     {
         using var doc = new PdfDocument();
         doc.DocumentInformation.Title = Loc.T("DocTrace vizsgálati jegyzőkönyv");
-        doc.DocumentInformation.Creator = "DocTrace 0.1 / alg 1";
+        doc.DocumentInformation.Creator = DetectionService.ToolVersion;
         var page = doc.Pages.Add();
         var g = page.Graphics;
         var font = LoadFont(10f);

@@ -215,7 +215,7 @@ public sealed class StampingService
         // database trace.
         byte[] key = _keys.TryGetKey(keyId) ?? throw new InvalidOperationException(Loc.T("Az aktív kulcs nem olvasható."));
         var processor = _processors.Get(source.Type!.Value);
-        var originalHash = Hashing.HexPrefix(source.OriginalHash!, 16);
+        var originalHash = Hashing.HexPrefix(source.OriginalHash!, StampPayload.HashPrefixLength);
 
         var batch = new DocumentBatch
         {
@@ -301,7 +301,7 @@ public sealed class StampingService
             try
             {
                 string payload = PayloadCodec.Encode(new StampPayload(
-                    1, batch.Id, copy.Id, number, originalHash, keyId), key);
+                    StampPayload.CurrentFormatVersion, batch.Id, copy.Id, number, originalHash, keyId), key);
 
                 // 1) A forrásból tempfájl (a forrás érintetlen), 2) bélyegzés a profil stratégiái szerint,
                 //    3) mentés, 4) visszaolvasás és ellenőrzés,

@@ -25,14 +25,14 @@ public static class PayloadCodec
         // The layout is 54 fixed bytes plus the key id: version 1, two GUIDs of 16, copy number 4,
         // hash prefix 16, and the key-id length 1. A two-character KeyId gives 56 bytes, which is
         // 88 with the HMAC and 118 Base64Url characters.
-        var buf = new byte[1 + 16 + 16 + 4 + 16 + 1 + kid.Length];
+        var buf = new byte[1 + 16 + 16 + 4 + StampPayload.HashPrefixLength + 1 + kid.Length];
         int o = 0;
         buf[o++] = p.FormatVersion;
         // A 16-byte span always fits, and new Guid(span) in Decode reads the same byte order.
         p.BatchId.TryWriteBytes(buf.AsSpan(o, 16)); o += 16;
         p.CopyId.TryWriteBytes(buf.AsSpan(o, 16)); o += 16;
         BinaryPrimitives.WriteInt32LittleEndian(buf.AsSpan(o, 4), p.CopyNumber); o += 4;
-        p.OriginalHashPrefix.CopyTo(buf, o); o += 16;
+        p.OriginalHashPrefix.CopyTo(buf, o); o += StampPayload.HashPrefixLength;
         buf[o++] = (byte)kid.Length;
         kid.CopyTo(buf, o);
         var mac = HMACSHA256.HashData(key, buf);
@@ -51,13 +51,13 @@ public static class PayloadCodec
             var b64 = text.AsSpan(Prefix.Length).Trim().ToString();
             var full = Base64Url.Decode(b64);
             // This is the minimum size, reached with an empty key id.
-            if (full.Length < 1 + 16 + 16 + 4 + 16 + 1 + HmacLength) return new(null, false, false, Loc.T("Túl rövid"));
+            if (full.Length < 1 + 16 + 16 + 4 + StampPayload.HashPrefixLength + 1 + HmacLength) return new(null, false, false, Loc.T("Túl rövid"));
             int o = 0;
             byte ver = full[o++]; if (ver != StampPayload.CurrentFormatVersion) return new(null, false, false, Loc.F("Ismeretlen formátumverzió: {0}", ver));
             var batch = new Guid(full.AsSpan(o, 16)); o += 16;
             var copy = new Guid(full.AsSpan(o, 16)); o += 16;
             int copyNo = BinaryPrimitives.ReadInt32LittleEndian(full.AsSpan(o, 4)); o += 4;
-            var prefix = full.AsSpan(o, 16).ToArray(); o += 16;
+            var prefix = full.AsSpan(o, StampPayload.HashPrefixLength).ToArray(); o += StampPayload.HashPrefixLength;
             int kidLen = full[o++];
             // Lengths must match exactly, so trailing bytes or a key-id length running past the
             // data are rejected before the key id is read.

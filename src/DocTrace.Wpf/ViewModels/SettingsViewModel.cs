@@ -23,7 +23,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         _svc = svc;
         // Assigning the backing field skips OnDefaultOutputChanged, so construction does not write
         // the setting back.
-        _defaultOutput = svc.Settings.Get("DefaultOutputDirectory", "");
+        _defaultOutput = svc.Settings.Get(SettingsService.DefaultOutputDirectory, "");
         Refresh();
     }
 
@@ -62,14 +62,14 @@ public sealed partial class SettingsViewModel : ObservableObject
         // Refresh reassigns SelectedLanguage from Loc.Language; this equality check keeps that
         // from re-saving the setting or reapplying the language.
         if (string.IsNullOrEmpty(value) || value == Loc.Language) return;
-        _svc.Settings.Set("UiLanguage", value);
+        _svc.Settings.Set(SettingsService.UiLanguage, value);
         Loc.SetLanguage(value);
     }
 
     /// <summary>
     /// Every change is persisted at once, whether typed or picked through BrowseDefaultOutput.
     /// </summary>
-    partial void OnDefaultOutputChanged(string value) => _svc.Settings.Set("DefaultOutputDirectory", value);
+    partial void OnDefaultOutputChanged(string value) => _svc.Settings.Set(SettingsService.DefaultOutputDirectory, value);
 
     [RelayCommand]
     private void BrowseDefaultOutput()

@@ -48,8 +48,8 @@ public sealed partial class StampViewModel : ObservableObject
     public StampViewModel(DocTraceServices svc)
     {
         _svc = svc;
-        _template = svc.Settings.Get("DefaultFileNameTemplate", "{név}_{sorszám:000}");
-        _outputDirectory = svc.Settings.Get("DefaultOutputDirectory", "");
+        _template = svc.Settings.Get(SettingsService.DefaultTemplate, "{név}_{sorszám:000}");
+        _outputDirectory = svc.Settings.Get(SettingsService.DefaultOutputDirectory, "");
     }
 
     public event Action? BatchCompleted;
@@ -263,7 +263,7 @@ public sealed partial class StampViewModel : ObservableObject
         {
             // The template is saved as the new default before generation, even if generation then
             // fails.
-            _svc.Settings.Set("DefaultFileNameTemplate", Template);
+            _svc.Settings.Set(SettingsService.DefaultTemplate, Template);
             var result = await _svc.Stamping.GenerateAsync(BuildRequest(), progress, _cts.Token);
             LastOutputDirectory = result.OutputDirectory;
             ProgressText = result.Cancelled
