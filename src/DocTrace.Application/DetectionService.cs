@@ -205,8 +205,7 @@ public sealed class DetectionService
         AddLog(result == DetectionResult.ConflictOrInvalid || result == DetectionResult.NotIdentifiable ? "warn" : "ok",
             Loc.F("EREDMÉNY: {0}", ResultText(result)));
 
-        var candInfo = candidate is null ? null : ToInfo(candidate);
-        var report = new DetectionReport(Guid.NewGuid(), path, hash, insp.Type, result, summary, candInfo,
+        var report = new DetectionReport(Guid.NewGuid(), path, hash, insp.Type, result, summary, candidate is null ? null : ToInfo(candidate),
             ExactHashMatch: exact is not null, ContentMatch: contentMatch,
             Layers: layers, Evidence: evidence, Log: log, Contradictions: conflict, DetectedAtUtc: detectedAt);
 
@@ -214,7 +213,7 @@ public sealed class DetectionService
         {
             Id = report.DetectionId, ExaminedFileName = Path.GetFileName(path), ExaminedFileHash = hash,
             DetectedAt = detectedAt, Result = result, CandidateCopyId = candidate?.Id, ToolVersion = ToolVersion,
-            ReportJson = JsonSerializer.Serialize(new { explanation = summary, contradictions = conflict, contentMatch, layers = layers, exact = exact is not null }),
+            ReportJson = JsonSerializer.Serialize(new { explanation = summary, contradictions = conflict, contentMatch, layers, exact = exact is not null }),
         };
         // A stamp's ContentMatch is true only when the content was verified and the stamp points
         // to the chosen candidate.

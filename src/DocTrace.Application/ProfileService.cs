@@ -196,7 +196,7 @@ public sealed class ProfileService(AppEnvironment env)
             Scope = s.Scope.ToString(), Distribution = s.Distribution.ToString(), ErrorCorrection = s.ErrorCorrection.ToString(),
             AllowFallback = s.AllowFallback, Priority = s.Priority,
             Parameters = string.IsNullOrWhiteSpace(s.ParametersJson) || s.ParametersJson == "{}" ? null
-                         : JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, JsonElement>>(s.ParametersJson)
+                         : JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(s.ParametersJson)
         }).ToList()
     }, ProfileJson.Options);
 

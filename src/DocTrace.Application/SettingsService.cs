@@ -40,7 +40,7 @@ public sealed class SettingsService
         using var db = _env.CreateDb();
         var s = db.ApplicationSettings.Find(key);
         // Inserts the key if it is new, otherwise updates it.
-        if (s is null) db.ApplicationSettings.Add(new DocTrace.Domain.ApplicationSetting { Key = key, Value = value });
+        if (s is null) db.ApplicationSettings.Add(new ApplicationSetting { Key = key, Value = value });
         else s.Value = value;
         db.SaveChanges();
     }

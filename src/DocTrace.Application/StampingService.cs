@@ -255,7 +255,7 @@ public sealed class StampingService
         using (var db = _env.CreateDb())
         {
             db.DocumentBatches.Add(batch);
-            DocTrace.Infrastructure.AppEnvironment.Audit(db, "BatchStarted", batch.Id.ToString(),
+            AppEnvironment.Audit(db, "BatchStarted", batch.Id.ToString(),
                 $"{req.CopyCount} példány, profil: {profile.Name}");
             db.SaveChanges();
         }
@@ -395,7 +395,7 @@ public sealed class StampingService
                 TryDelete(tempPath);
                 using var db = _env.CreateDb();
                 var failedCopy = db.DocumentCopies.Find(copy.Id)!;
-                failedCopy.Status = DocTrace.Domain.CopyStatus.Failed;
+                failedCopy.Status = CopyStatus.Failed;
                 failedCopy.ValidationStatus = ValidationStatus.Failed;
                 // Stored error text is capped at 500 characters.
                 failedCopy.Error = ex.Message.Length > 500 ? ex.Message[..500] : ex.Message;
@@ -412,7 +412,7 @@ public sealed class StampingService
             b.Status = cancelled ? BatchStatus.Cancelled
                 : failed == 0 ? BatchStatus.Done
                 : ok == 0 ? BatchStatus.Failed : BatchStatus.Partial;
-            DocTrace.Infrastructure.AppEnvironment.Audit(db, "BatchFinished", batch.Id.ToString(),
+            AppEnvironment.Audit(db, "BatchFinished", batch.Id.ToString(),
                 $"{b.Status}: {ok} sikeres, {failed} hibás");
             db.SaveChanges();
         }
@@ -450,7 +450,7 @@ public sealed class StampingService
         }
         // The count includes both closed copies and interrupted batches.
         if (changed > 0)
-            DocTrace.Infrastructure.AppEnvironment.Audit(db, "Reconcile", "-", $"{changed} elem lezárva");
+            AppEnvironment.Audit(db, "Reconcile", "-", $"{changed} elem lezárva");
         db.SaveChanges();
         return changed;
     }

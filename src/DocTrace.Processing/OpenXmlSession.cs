@@ -66,8 +66,8 @@ public abstract class OpenXmlSession : IDocumentSession
         return ms;
     }
 
-    public abstract DocumentFormat.OpenXml.Packaging.CustomFilePropertiesPart? CustomPropertiesPart { get; }
-    public abstract DocumentFormat.OpenXml.Packaging.CustomFilePropertiesPart AddCustomPropertiesPart();
+    public abstract CustomFilePropertiesPart? CustomPropertiesPart { get; }
+    public abstract CustomFilePropertiesPart AddCustomPropertiesPart();
 }
 
 public sealed class DocxSession : OpenXmlSession

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using DocTrace.Domain;
 using DocTrace.Wpf.ViewModels;
 using Serilog;
 
@@ -21,7 +22,7 @@ public partial class App : System.Windows.Application
 
         // The detected language is set first so the startup error dialog below is localized even
         // if the services fail.
-        DocTrace.Domain.Loc.SetLanguage(DocTrace.Domain.Loc.Detect());
+        Loc.SetLanguage(Loc.Detect());
 
         var langArgIndex = Array.IndexOf(e.Args, "--lang");
         // The value is the argument after "--lang"; if the flag is last, no override applies.
@@ -37,7 +38,7 @@ public partial class App : System.Windows.Application
             _demoDir = demoIndex >= 0 && e.Args.Length > demoIndex + 1 ? e.Args[demoIndex + 1] : null;
 
             // In demo mode all data lives under "data" in the demo folder.
-            Services = new DocTrace.Application.DocTraceServices(_demoDir == null ? null : System.IO.Path.Combine(_demoDir, "data"));
+            Services = new DocTrace.Application.DocTraceServices(_demoDir == null ? null : Path.Combine(_demoDir, "data"));
             Services.Environment.ConfigureLogging();
             var activeUiLang = Services.Settings.ApplyUiLanguage(languageOverride);
             Log.Information("Felület nyelve: {Lang}", activeUiLang);
@@ -53,7 +54,7 @@ public partial class App : System.Windows.Application
         }
         catch (Exception ex)
         {
-            MessageBox.Show(DocTrace.Domain.Loc.T("A DocTrace nem tudott elindulni:\n\n") + ex.Message,
+            MessageBox.Show(Loc.T("A DocTrace nem tudott elindulni:\n\n") + ex.Message,
                             "DocTrace", MessageBoxButton.OK, MessageBoxImage.Error);
             // Exits with code 1, and no main window is created.
             Shutdown(1);
@@ -80,13 +81,13 @@ public partial class App : System.Windows.Application
                     Log.Error(ex, "Demo hiba");
                     // Dialogs are suppressed in demo mode, so the error goes to a file; Shutdown
                     // runs either way.
-                    System.IO.File.WriteAllText(System.IO.Path.Combine(_demoDir!, "demo-error.txt"), ex.ToString());
+                    File.WriteAllText(Path.Combine(_demoDir!, "demo-error.txt"), ex.ToString());
                 }
 
                 Shutdown();
             });
         }
-        else if (e.Args.Length > 0 && System.IO.File.Exists(e.Args[0]))
+        else if (e.Args.Length > 0 && File.Exists(e.Args[0]))
         {
             ((MainViewModel)window.DataContext).Stamp.LoadSource(e.Args[0]);
         }
@@ -107,7 +108,7 @@ public partial class App : System.Windows.Application
         _inErrorDialog = true;
         try
         {
-            MessageBox.Show(DocTrace.Domain.Loc.T("Váratlan hiba történt:\n\n") + e.Exception.Message,
+            MessageBox.Show(Loc.T("Váratlan hiba történt:\n\n") + e.Exception.Message,
                             "DocTrace", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally

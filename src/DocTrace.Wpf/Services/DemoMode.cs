@@ -55,7 +55,7 @@ public static class DemoMode
         File.Copy(stamped, unknown, overwrite: true);
         // The using block closes the package, which saves the deleted part and releases the file
         // before ExamineAsync opens it.
-        using (var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(unknown, true))
+        using (var doc = WordprocessingDocument.Open(unknown, true))
         {
             doc.DeletePart(doc.CustomFilePropertiesPart); // „bélyegző nélküli” másolat
         }

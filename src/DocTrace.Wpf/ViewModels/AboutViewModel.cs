@@ -2,6 +2,7 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DocTrace.Application;
+using DocTrace.Domain;
 using DocTrace.Wpf.Services;
 using System.Diagnostics;
 using System.Reflection;
@@ -33,7 +34,7 @@ public sealed partial class AboutViewModel : ObservableObject
         }
     }
 
-    public string BuildInfo => Domain.Loc.F("Verzió {0} · {1} · Windows x64", Version, RuntimeInformation.FrameworkDescription);
+    public string BuildInfo => Loc.F("Verzió {0} · {1} · Windows x64", Version, RuntimeInformation.FrameworkDescription);
 
     public string Copyright
     {
@@ -41,14 +42,14 @@ public sealed partial class AboutViewModel : ObservableObject
         {
             // The year shown is never earlier than 2026, even if the system clock is behind.
             int year = Math.Max(2026, DateTime.Now.Year);
-            return Domain.Loc.F("© {0} Minta Szoftver. Minden jog fenntartva.", year);
+            return Loc.F("© {0} Minta Szoftver. Minden jog fenntartva.", year);
         }
     }
 
     /// <summary>Az ÉLŐ licenc-állapot: a Syncfusion-kulcs megtalálható-e.</summary>
     public string LicenseState => SyncfusionLicense.IsRegistered
-        ? Domain.Loc.T("Syncfusion Community License regisztrálva (appsettings.json)")
-        : Domain.Loc.T("Syncfusion licenckulcs nem található – az appsettings.json hiányzik");
+        ? Loc.T("Syncfusion Community License regisztrálva (appsettings.json)")
+        : Loc.T("Syncfusion licenckulcs nem található – az appsettings.json hiányzik");
 
     /// <summary>Az adatbázis elérési útja.</summary>
     public string DatabasePath => _svc.Environment.DatabasePath;
@@ -58,7 +59,7 @@ public sealed partial class AboutViewModel : ObservableObject
     /// number.
     /// </summary>
     public string PhoneText =>
-        Domain.Loc.Language == "hu" ? Phone : "+36 30 555 0100";
+        Loc.Language == "hu" ? Phone : "+36 30 555 0100";
 
     public string EmailText => Email;
 
@@ -76,7 +77,7 @@ public sealed partial class AboutViewModel : ObservableObject
 
     [RelayCommand]
     private void SendEmail()
-        => Launch($"mailto:{Email}?subject={Uri.EscapeDataString(Domain.Loc.F("DocTrace {0} – visszajelzés", Version))}");
+        => Launch($"mailto:{Email}?subject={Uri.EscapeDataString(Loc.F("DocTrace {0} – visszajelzés", Version))}");
 
     [RelayCommand]
     private void CopyEmail() => TryCopy(Email);
@@ -98,7 +99,7 @@ public sealed partial class AboutViewModel : ObservableObject
         try { Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }); }
         catch (Exception ex)
         {
-            Ui.Error(Domain.Loc.T("Nincs beállítva levelezőprogram: ") + ex.Message);
+            Ui.Error(Loc.T("Nincs beállítva levelezőprogram: ") + ex.Message);
         }
     }
 }

@@ -14,15 +14,15 @@ public sealed record BatchRowVm(BatchSummary Data)
     /// Ready over requested copies, e.g. 8 ready of 10 gives "8/10".
     /// </summary>
     public string Counts => $"{Data.Ready}/{Data.Requested}";
-    public string Assigned => Domain.Loc.F("{0} kiosztva", Data.Assigned);
+    public string Assigned => Loc.F("{0} kiosztva", Data.Assigned);
     public string StatusText => Data.Status switch
     {
-        BatchStatus.Done => Domain.Loc.T("Kész"),
-        BatchStatus.Partial => Domain.Loc.T("Részben hibás"),
-        BatchStatus.Failed => Domain.Loc.T("Sikertelen"),
-        BatchStatus.Cancelled => Domain.Loc.T("Megszakítva"),
-        BatchStatus.Interrupted => Domain.Loc.T("Megszakadt"),
-        BatchStatus.Running => Domain.Loc.T("Generálás…"),
+        BatchStatus.Done => Loc.T("Kész"),
+        BatchStatus.Partial => Loc.T("Részben hibás"),
+        BatchStatus.Failed => Loc.T("Sikertelen"),
+        BatchStatus.Cancelled => Loc.T("Megszakítva"),
+        BatchStatus.Interrupted => Loc.T("Megszakadt"),
+        BatchStatus.Running => Loc.T("Generálás…"),
         _ => Data.Status.ToString(),
     };
 

@@ -21,9 +21,9 @@ public sealed record CopyRowVm(CopyRow Data)
     public string StatusText => Data.Status switch
     {
         CopyStatus.Done =>
-            Data.Recipient is null ? Domain.Loc.T("Kiadható") : Domain.Loc.T("Átadva"),
-        CopyStatus.Failed => Domain.Loc.T("Hibás – nem adható ki"),
-        CopyStatus.Pending => Domain.Loc.T("Folyamatban"),
+            Data.Recipient is null ? Loc.T("Kiadható") : Loc.T("Átadva"),
+        CopyStatus.Failed => Loc.T("Hibás – nem adható ki"),
+        CopyStatus.Pending => Loc.T("Folyamatban"),
         _ => Data.Status.ToString(),
     };
 

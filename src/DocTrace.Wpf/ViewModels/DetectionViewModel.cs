@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using DocTrace.Application;
 using DocTrace.Domain;
 using DocTrace.Watermark;
+using DocTrace.Wpf.Services;
 
 namespace DocTrace.Wpf.ViewModels;
 
@@ -45,7 +46,7 @@ public sealed partial class DetectionViewModel : ObservableObject
     [RelayCommand]
     private void Browse()
     {
-        var p = Services.Ui.OpenFile(Services.Ui.DocFilter + Loc.T("|Minden fájl (*.*)|*.*"), Loc.T("Vizsgálandó fájl"));
+        var p = Ui.OpenFile(Ui.DocFilter + Loc.T("|Minden fájl (*.*)|*.*"), Loc.T("Vizsgálandó fájl"));
         // The task is discarded, but ExamineAsync catches its own errors and reports them in the
         // UI.
         if (p is not null) _ = ExamineAsync(p);
@@ -70,7 +71,7 @@ public sealed partial class DetectionViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Services.Ui.Error(Loc.T("A vizsgálat nem sikerült: ") + ex.Message);
+            Ui.Error(Loc.T("A vizsgálat nem sikerült: ") + ex.Message);
             FileInfo = Loc.T("Hiba: ") + ex.Message;
         }
         finally { IsBusy = false; }
@@ -93,7 +94,7 @@ public sealed partial class DetectionViewModel : ObservableObject
         HasResult = true;
         // The size is read once per examination, so a re-render after a language change still
         // works when the file has since been moved or deleted.
-        FileInfo = Loc.F("{0} · SHA-256 {1}", Services.Ui.FormatSize(_fileSize), Hashing.Short(r.FileHash));
+        FileInfo = Loc.F("{0} · SHA-256 {1}", Ui.FormatSize(_fileSize), Hashing.Short(r.FileHash));
 
         ResultTitle = DetectionService.ResultText(r.Result)
             + (r.Copy is not null && r.Result != DetectionResult.ConflictOrInvalid ? $" · #{r.Copy.CopyNumber:000}" : "");
@@ -112,7 +113,7 @@ public sealed partial class DetectionViewModel : ObservableObject
             Details.Add(new(Loc.T("Sorozat"), Loc.F("{0} ({1} db)", c.BatchName, c.BatchSize), "neutral"));
             Details.Add(new(Loc.T("Példány"), $"#{c.CopyNumber:000} – {c.OutputFileName}", "neutral"));
             Details.Add(new(Loc.T("Átvevő"), c.Recipient ?? Loc.T("– nincs hozzárendelve –"), c.Recipient is null ? "warn" : "neutral"));
-            if (c.DeliveredAtUtc is { } d) Details.Add(new(Loc.T("Átadva"), Services.Ui.Local(d), "neutral"));
+            if (c.DeliveredAtUtc is { } d) Details.Add(new(Loc.T("Átadva"), Ui.Local(d), "neutral"));
             Details.Add(new(Loc.T("Kulcs"), c.KeyId, "neutral"));
         }
         Details.Add(new(Loc.T("Pontos hash-egyezés"), r.ExactHashMatch ? Loc.T("✔ igen") : Loc.T("nem"), r.ExactHashMatch ? "ok" : "neutral"));
@@ -147,9 +148,9 @@ public sealed partial class DetectionViewModel : ObservableObject
     private void ExportReport()
     {
         if (_report is null) return;
-        var file = Services.Ui.SaveFile("PDF (*.pdf)|*.pdf", $"DocTrace_{Loc.T("jegyzokonyv")}_{DateTime.Now:yyyyMMdd_HHmm}.pdf");
+        var file = Ui.SaveFile("PDF (*.pdf)|*.pdf", $"DocTrace_{Loc.T("jegyzokonyv")}_{DateTime.Now:yyyyMMdd_HHmm}.pdf");
         if (file is null) return;
-        try { ReportService.ExportDetectionPdf(_report, file); Services.Ui.RevealFile(file); }
-        catch (Exception ex) { Services.Ui.Error(Loc.T("A jegyzőkönyv nem menthető: ") + ex.Message); }
+        try { ReportService.ExportDetectionPdf(_report, file); Ui.RevealFile(file); }
+        catch (Exception ex) { Ui.Error(Loc.T("A jegyzőkönyv nem menthető: ") + ex.Message); }
     }
 }
