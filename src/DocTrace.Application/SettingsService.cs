@@ -13,7 +13,7 @@ public sealed class SettingsService
 
     /// <summary>
     /// Alkalmazza az indítási fordítást: a kért (vagy, parancssorból, a kiválasztottat
-    /// felülíró) nyelvet; a legelső indításkor rérzékelteti a környezetből, és elmenti.
+    /// felülíró) nyelvet; a legelső indításkor érzékeli a környezetből, és elmenti.
     /// </summary>
     public string ApplyUiLanguage(string? overrideCode = null)
     {

@@ -11,7 +11,7 @@ namespace DocTrace.Wpf.ViewModels;
 
 public sealed record LogLineVm(string Time, string Text, string Kind);
 
-/// <summary>Ellenőrzés/felderítés: húzható fájl → olvasb ősített eredmény, rétegenkénti részletezés.</summary>
+/// <summary>Ellenőrzés/felderítés: húzható fájl → minősített eredmény, rétegenkénti részletezés.</summary>
 public sealed partial class DetectionViewModel : ObservableObject
 {
     private readonly DocTraceServices _services;

@@ -49,14 +49,14 @@ public sealed partial class SettingsViewModel : ObservableObject
     public void Refresh()
     {
         Keys.Clear();
-        SelectedLanguage = Loc.Language;                 // resume (e.g. después de un restore)
+        SelectedLanguage = Loc.Language;                 // follows the applied language, e.g. after a restore
         OnPropertyChanged(nameof(LicenseState));
-        _ = _svc.Keys.ActiveKeyId; // refresh cache
+        _ = _svc.Keys.ActiveKeyId; // creates the first key on a new database, so the list shows it
         foreach (var k in _svc.Keys.List())
             Keys.Add(new KeyRowVm(k.KeyId, Ui.Local(k.CreatedAt), k.Status == KeyStatus.Active ? Loc.T("Aktív") : Loc.T("Visszavont (csak olvasásra)"), _svc.Keys.TryGetKey(k.KeyId) != null));
     }
 
-    // El idioma se guarda y aplica al instante.
+    // The language is stored and applied at once.
     partial void OnSelectedLanguageChanged(string value)
     {
         // Refresh reassigns SelectedLanguage from Loc.Language; this equality check keeps that
