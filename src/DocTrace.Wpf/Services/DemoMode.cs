@@ -163,7 +163,7 @@ public static class DemoMode
             dc.PushTransform(new System.Windows.Media.TranslateTransform(-rect.X, -rect.Y));
             // The window background is painted first so that transparent areas of the content do
             // not come out as transparent pixels in the PNG.
-            dc.DrawRectangle(((System.Windows.Controls.Control)w).Background, null, new System.Windows.Rect(0, 0, frame.ActualWidth, frame.ActualHeight));
+            dc.DrawRectangle(w.Background, null, new System.Windows.Rect(0, 0, frame.ActualWidth, frame.ActualHeight));
             dc.DrawRectangle(new System.Windows.Media.VisualBrush(frame), null, new System.Windows.Rect(0, 0, frame.ActualWidth, frame.ActualHeight));
             if (helpRect is { } hr)
             {   // A panel saját kerete a fényképen.
