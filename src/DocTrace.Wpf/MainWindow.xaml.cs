@@ -56,8 +56,8 @@ public partial class MainWindow : Window
         }
 
         _help = new HelpWindow(this, vm);
-        // Reserves 420 on the right while help overlays the content.
-        _help.OverlayChanged += overlay => ContentHost.Margin = new Thickness(0, 0, overlay ? 420 : 0, 0);
+        // Reserves the panel width on the right while help overlays the content.
+        _help.OverlayChanged += overlay => ContentHost.Margin = new Thickness(0, 0, overlay ? HelpWindow.PanelWidth : 0, 0);
         _help.Closed += (_, _) =>
         {
             // This also covers closing help directly; the next toggle opens a new window.

@@ -13,7 +13,7 @@ namespace DocTrace.Wpf.Views;
 /// </summary>
 public partial class HelpWindow : Window
 {
-    private const double PanelWidth = 420;
+    public const double PanelWidth = 420;
     private readonly MainWindow _owner;
     private readonly MainViewModel _vm;
     private bool? _overlay;
